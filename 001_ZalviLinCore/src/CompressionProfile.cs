@@ -1,0 +1,18 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ZalviLin.Core
+{
+    /// <summary>
+    /// Immutable tuning settings for one run; as a readonly record struct, copies compare by value.
+    /// </summary>
+    internal readonly record struct CompressionProfile(
+        int ChunkSize,
+        int Quality,
+        int Window,
+        int WorkerCount,
+        int MaximumInFlight,
+        bool AdaptiveSkip);
+}
