@@ -643,7 +643,7 @@ public sealed class ArchiveService
         return buffer;
     }
 
-    private static List<InputFile> ExpandInputs(IEnumerable<string> inputPaths)
+    internal static List<InputFile> ExpandInputs(IEnumerable<string> inputPaths)
     {
         var files = new List<InputFile>();
         // The comparison ignores case, so "A.txt" and "a.txt" from different inputs do not
@@ -734,7 +734,7 @@ public sealed class ArchiveService
         return total;
     }
 
-    private static string GetSafeDestinationPath(string rootDirectory, string relativePath)
+    internal static string GetSafeDestinationPath(string rootDirectory, string relativePath)
     {
         var root = Path.GetFullPath(rootDirectory);
         // GetFullPath collapses "..", so a path like "../x" resolves outside the root and is
@@ -775,13 +775,13 @@ public sealed class ArchiveService
         catch (IOException) { }
     }
 
-    private static void TryDeleteDirectory(string path)
+    internal static void TryDeleteDirectory(string path)
     {
         try { if (Directory.Exists(path)) Directory.Delete(path, recursive: true); }
         catch { /* Temporary directory cleanup is best-effort. */ }
     }
 
-    private static void TryDeleteFile(string path)
+    internal static void TryDeleteFile(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); }
         catch { /* Cancellation cleanup can race with the operating system. */ }

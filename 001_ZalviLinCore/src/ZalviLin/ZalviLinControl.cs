@@ -454,9 +454,9 @@ public sealed class ZalviLinControl : UserControl
         await RunOperationAsync(async (progress, token) =>
         {
             var timer = Stopwatch.StartNew();
-            // Only the Allag format goes through ArchiveService and receives the password;
+            // Only the Pelletix Hybrid format goes through ArchiveService and receives the password;
             // standard formats are created without one.
-            var result = selectedFormat == ArchiveOutputFormat.Allag
+            var result = selectedFormat == ArchiveOutputFormat.PelletixHybrid
                 ? await _archiveService.CreateAsync(paths, _archivePath.Text, preset, password, progress, token)
                 : await _standardArchiveService.CreateAsync(paths, _archivePath.Text, selectedFormat, preset, progress, token);
             timer.Stop();
