@@ -30,7 +30,7 @@ public sealed class TorneLinBackupEngine
         BackupOperationLog? log = null)
     {
         diskNumber = diskNumber.Trim();
-        Directory.CreateDirectory(Path.GetDirectoryName(imagePath) ?? Directory.GetCurrentDirectory());
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(imagePath)) ?? Directory.GetCurrentDirectory());
 
         var diskSize = GetPhysicalDiskSizeBytes(diskNumber);
         log?.Write("Taille disque : " + diskSize + " octets");
@@ -38,7 +38,7 @@ public sealed class TorneLinBackupEngine
         if (diskSize <= 0)
             throw new InvalidOperationException("Impossible de déterminer la taille du disque " + diskNumber + ".");
 
-        var folder = Path.GetDirectoryName(imagePath) ?? Directory.GetCurrentDirectory();
+        var folder = Path.GetDirectoryName(Path.GetFullPath(imagePath)) ?? Directory.GetCurrentDirectory();
         // There is one index per disk number and folder, so full and incremental images of the
         // same disk must share a folder.
         var indexPath = GetIndexPath(diskNumber, folder);
