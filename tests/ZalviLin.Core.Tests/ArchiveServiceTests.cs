@@ -121,6 +121,19 @@ public sealed class ArchiveServiceTests
     }
 
     [Fact]
+    public async Task Create_ReportsEachChunkThenTermine()
+    {
+        using var temp = new TempFolder();
+        var source = TestFiles.CreateSourceTree(temp);
+        var progress = new ProgressLog();
+
+        await _service.CreateAsync([source], temp.Combine("suivi.alzcx"), CompressionPreset.Rapide, null, progress, CancellationToken.None);
+
+        Assert.Contains(progress.Reports, report => report.CurrentItem == "docs/a.bin");
+        Assert.Equal(("Terminé", 100), (progress.Reports.Last().Stage, progress.Reports.Last().Percent));
+    }
+
+    [Fact]
     public async Task CancelledCreation_LeavesNoArchiveBehind()
     {
         using var temp = new TempFolder();

@@ -20,9 +20,11 @@ public sealed class StandardArchiveServiceTests
         var input = single ? Path.Combine(source, "a.bin") : source;
         var archive = temp.Combine(Path.GetFileName(input) + ArchiveFormatInfo.GetExtension(format));
 
-        var created = await _service.CreateAsync([input], archive, format, CompressionPreset.Equilibre, null, CancellationToken.None);
+        var progress = new ProgressLog();
+        var created = await _service.CreateAsync([input], archive, format, CompressionPreset.Equilibre, progress, CancellationToken.None);
         var extracted = await _service.ExtractAsync(archive, temp.Combine("out"), null, null, CancellationToken.None);
 
+        Assert.Equal("Terminé", progress.Reports.Last().Stage);
         Assert.Equal(0, created.ChunkSize);
         Assert.Equal(created.FileCount, extracted.FileCount);
         Assert.Equal(created.OriginalBytes, extracted.OriginalBytes);
@@ -81,6 +83,20 @@ public sealed class StandardArchiveServiceTests
 
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
             _service.ExtractAsync(TestFiles.Sample(sample), temp.Path, password, null, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task Extract_KeepsEveryEntryInsideTheFolder()
+    {
+        using var temp = new TempFolder();
+        var archive = temp.Combine("piege.zip");
+        using (var zip = System.IO.Compression.ZipFile.Open(archive, System.IO.Compression.ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("../evade.txt").Open()))
+            writer.Write("dehors");
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            _service.ExtractAsync(archive, temp.Combine("out"), null, null, CancellationToken.None));
+        Assert.False(File.Exists(temp.Combine("evade.txt")));
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+
 namespace ZalviLin.Core.Tests;
 
 /// <summary>
@@ -55,4 +57,14 @@ internal static class TestFiles
                 Assert.Equal(File.GetLastWriteTimeUtc(expected), File.GetLastWriteTimeUtc(actual));
         }
     }
+}
+
+/// <summary>
+/// Keeps every report as it comes; the services may report from several tasks at once.
+/// </summary>
+internal sealed class ProgressLog : IProgress<ArchiveProgress>
+{
+    public ConcurrentQueue<ArchiveProgress> Reports { get; } = new();
+
+    public void Report(ArchiveProgress value) => Reports.Enqueue(value);
 }
