@@ -80,7 +80,7 @@ public sealed class TorneLinBackupEngine
 
         using var disk = new FileStream(physicalPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var output = new FileStream(imagePath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
-        using var archive = new ZipArchive(output, ZipArchiveMode.Create);
+        using var archive = new ZipArchive(output, ZipArchiveMode.Create, leaveOpen: true);
 
         var buffer = new byte[BlockSize];
         long offset = 0;
@@ -141,6 +141,10 @@ public sealed class TorneLinBackupEngine
         // exception skips them, which leaves the image without a manifest.
         WriteZipJson(archive, "manifest.json", manifest);
         WriteZipJson(archive, "index.json", newIndex);
+        // Disposing the archive writes its central directory, and the flush sends it to the file. A
+        // failure there (a full disk, for example) throws here, before the index below is replaced.
+        archive.Dispose();
+        output.Flush();
 
         // The previous index is copied to .bak before being overwritten, so the index state before
         // this run is kept once.
