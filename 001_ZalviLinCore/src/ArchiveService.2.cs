@@ -222,8 +222,10 @@ public sealed class ArchiveService
                         }
 
                         // The hash covers only the bytes read. The rented buffer can be larger
-                        // than ChunkSize and may hold stale data past bytesRead.
-                        var hash = SHA256.HashData(buffer.AsSpan(0, bytesRead));
+                        // than ChunkSize and may hold stale data past bytesRead. With a password
+                        // it is keyed (HMAC-SHA256 under the archive key), since the chunk records
+                        // are stored in the clear and a plain hash would confirm known content.
+                        var hash = key is null ? SHA256.HashData(buffer.AsSpan(0, bytesRead)) : HMACSHA256.HashData(key, buffer.AsSpan(0, bytesRead));
                         var hashHex = Convert.ToHexString(hash);
                         entry.ChunkIds.Add(hashHex);
                         referencedChunkCount++;
@@ -433,7 +435,9 @@ public sealed class ArchiveService
                 var method = (StoredChunkMethod)reader.ReadByte();
                 var payload = ReadProtectedBlobWithFriendlyError(reader, key);
                 var data = PelletixHybridCodec.Decompress(payload, originalLength, method);
-                var actualHash = SHA256.HashData(data);
+                var actualHash = key is null ? SHA256.HashData(data) : HMACSHA256.HashData(key, data);
+                // Password archives written before keyed ids carry the plain SHA-256 of the chunk.
+                if (key is not null && !CryptographicOperations.FixedTimeEquals(hashBytes, actualHash)) actualHash = SHA256.HashData(data);
                 // Each decompressed chunk must hash back to its stored id. Any corruption,
                 // including a wrong key that still decrypted, stops extraction.
                 if (!CryptographicOperations.FixedTimeEquals(hashBytes, actualHash))

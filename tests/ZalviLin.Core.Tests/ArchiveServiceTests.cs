@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -35,6 +36,9 @@ public sealed class ArchiveServiceTests
         var archive = temp.Combine("secret.alzcx");
         await _service.CreateAsync([source], archive, CompressionPreset.Rapide, "motdepasse", null, CancellationToken.None);
 
+        // a.bin is one chunk: its plain SHA-256 must not stand in the archive.
+        var plainHash = SHA256.HashData(File.ReadAllBytes(Path.Combine(source, "a.bin")));
+        Assert.Equal(-1, File.ReadAllBytes(archive).AsSpan().IndexOf(plainHash));
         await _service.ExtractAsync(archive, temp.Combine("out"), "motdepasse", null, CancellationToken.None);
         TestFiles.AssertSameTree(source, temp.Combine("out", "docs"));
 
@@ -81,7 +85,7 @@ public sealed class ArchiveServiceTests
     {
         using var temp = new TempFolder();
         var content = Encoding.UTF8.GetBytes("Bonjour ZalviLin\nligne deux\n");
-        var chunkId = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(content));
+        var chunkId = Convert.ToHexString(SHA256.HashData(content));
         var manifest = JsonSerializer.SerializeToUtf8Bytes(new
         {
             formatVersion = 1,
@@ -118,6 +122,65 @@ public sealed class ArchiveServiceTests
         var restored = temp.Combine("out", "dossier", "readme.txt");
         Assert.Equal(content, File.ReadAllBytes(restored));
         Assert.Equal(new DateTime(2019, 5, 6, 7, 8, 9, DateTimeKind.Utc), File.GetLastWriteTimeUtc(restored));
+    }
+
+    [Fact]
+    public async Task Extract_ReadsAPasswordArchiveWithPlainChunkIds()
+    {
+        // Password archives written before keyed chunk ids carry each chunk's plain SHA-256.
+        using var temp = new TempFolder();
+        var content = Encoding.UTF8.GetBytes("Bonjour ZalviLin\nligne deux\n");
+        var hash = SHA256.HashData(content);
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var key = Rfc2898DeriveBytes.Pbkdf2("motdepasse", salt, 250_000, HashAlgorithmName.SHA256, 32);
+        var manifest = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            formatVersion = 4,
+            chunkSize = 65536,
+            originalBytes = content.Length,
+            files = new[] { new { relativePath = "readme.txt", length = content.Length, lastWriteUtc = DateTime.UtcNow, chunkIds = new[] { Convert.ToHexString(hash) } } }
+        });
+
+        // Layout read by ExtractV2Async: header, chunk records (hash, length, method, blob), then
+        // the manifest (method, length, blob); a blob is nonce, tag, length and ciphertext.
+        var archive = temp.Combine("ancien.alzcx");
+        using (var writer = new BinaryWriter(File.Create(archive), Encoding.UTF8))
+        {
+            void WriteBlob(byte[] data)
+            {
+                var (nonce, tag, ciphertext) = (RandomNumberGenerator.GetBytes(12), new byte[16], new byte[data.Length]);
+                using var aes = new AesGcm(key, 16);
+                aes.Encrypt(nonce, data, ciphertext, tag);
+                writer.Write(nonce);
+                writer.Write(tag);
+                writer.Write(ciphertext.Length);
+                writer.Write(ciphertext);
+            }
+
+            writer.Write(Encoding.ASCII.GetBytes("ALZCX001"));
+            writer.Write(4);
+            writer.Write((byte)1);
+            writer.Write(65536);
+            writer.Write(salt.Length);
+            writer.Write(salt);
+            writer.Write(1);
+            var manifestOffsetPosition = writer.BaseStream.Position;
+            writer.Write(0L);
+            writer.Write(hash);
+            writer.Write(content.Length);
+            writer.Write((byte)0);
+            WriteBlob(content);
+            var manifestOffset = writer.BaseStream.Position;
+            writer.Write((byte)0);
+            writer.Write(manifest.Length);
+            WriteBlob(manifest);
+            writer.BaseStream.Position = manifestOffsetPosition;
+            writer.Write(manifestOffset);
+        }
+
+        await _service.ExtractAsync(archive, temp.Combine("out"), "motdepasse", null, CancellationToken.None);
+
+        Assert.Equal(content, File.ReadAllBytes(temp.Combine("out", "readme.txt")));
     }
 
     [Fact]
