@@ -1,8 +1,3 @@
-using System.Buffers;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Security.Cryptography;
-
 namespace ZalviLin.Core;
 
 public static class ArchiveFormatInfo

@@ -1,7 +1,3 @@
-using System.Linq;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace ZalviLin.Core

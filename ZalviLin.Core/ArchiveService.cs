@@ -1,5 +1,4 @@
 using System.Buffers;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -1,10 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Threading;
-
 namespace ZalviLin.Core
 {
     /// <summary>
