@@ -134,7 +134,7 @@ public sealed class ArchiveService
                             // Once CompressPooled has returned, this method no longer returns the
                             // source buffer to the pool. If the call throws or is cancelled first,
                             // the finally block still returns it.
-                            sourceToReturn = null!;
+                            sourceToReturn = null;
                         }
                         finally
                         {
@@ -250,8 +250,7 @@ public sealed class ArchiveService
                         // Formats listed as already compressed are stored raw unless the Maximum
                         // preset is chosen. The extension test is case-insensitive.
                         var forceRaw = preset != CompressionPreset.Maximum && AlreadyCompressedExtensions.Contains(Path.GetExtension(file.FullPath));
-                        var capturedLength = bytesRead;
-                        var task = CompressAndWriteChunkAsync(buffer, capturedLength, hash, entry.RelativePath, forceRaw);
+                        var task = CompressAndWriteChunkAsync(buffer, bytesRead, hash, entry.RelativePath, forceRaw);
                         activeTasks.Add(task);
                     }
 
