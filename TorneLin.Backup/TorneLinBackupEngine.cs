@@ -397,7 +397,7 @@ public sealed class TorneLinBackupEngine
 
     private static string GetIndexPath(string diskNumber, string folder)
     {
-        return Path.Combine(folder, "TorneLin_Disk" + diskNumber + ".otindex");
+        return Path.Combine(folder, "TorneLin_Disk" + diskNumber + TorneLinBackupFiles.IndexExtension);
     }
 
     private static BackupIndex LoadIndex(string path)

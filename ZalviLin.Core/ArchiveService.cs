@@ -427,7 +427,7 @@ public sealed class ArchiveService
             for (var index = 0; index < chunkCount; index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var hashBytes = ReadExactly(reader, 32);
+                var hashBytes = ReadExactly(reader, SHA256.HashSizeInBytes);
                 var chunkId = Convert.ToHexString(hashBytes);
                 var originalLength = reader.ReadInt32();
                 var method = (StoredChunkMethod)reader.ReadByte();
