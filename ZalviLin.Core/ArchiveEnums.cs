@@ -46,7 +46,7 @@ public enum CompressionPreset
 }
 
 /// <summary>
-/// Values are a byte, presumably written per chunk in the archive; renumbering any member would
+/// Values are the byte written with each chunk and the manifest; renumbering any member would
 /// misread existing archives, so new methods need new numbers.
 /// </summary>
 internal enum StoredChunkMethod : byte
